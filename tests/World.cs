@@ -14,13 +14,21 @@ using Xunit;
 
 public static class World
 {
-    public static readonly Plugin Plugin;
+    public static Plugin Plugin { get; private set; }
 
     static World()
     {
         BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "bug-basicmodpack-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         Host.CreateUI();
+        Plugin = Host.LoadPlugin<Plugin>();
+    }
+
+    // Unloads the plug-in and loads it again, as a restart of the game does.
+    public static void Reload()
+    {
+        UnityEngine.Object.Destroy(Plugin.gameObject);
+        Plugin.Features.Clear();
         Plugin = Host.LoadPlugin<Plugin>();
     }
 
