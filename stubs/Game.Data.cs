@@ -12,6 +12,7 @@ public static class GameMain
 {
     public static GameData data;
     public static bool isRunning, isPaused;
+    public static long gameTick;
     public static IconSet iconSet;
     public static Player mainPlayer { get { return data?.mainPlayer; } }
     public static PlanetData localPlanet { get { return data?.localPlanet; } }
@@ -22,19 +23,22 @@ public static class GameMain
     {
         isRunning = data != null;
         isPaused = false;
+        gameTick = 0;
     }
 
-    // One game tick: miners produce, and each factory refills the stations whose switches ask for it.
+    // One game tick: miners produce, and once a second each factory refills the stations whose
+    // switches ask for it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void FixedUpdate()
     {
         if (!isRunning || isPaused || data?.factories == null) return;
+        gameTick++;
         for (int i = 0; i < data.factoryCount; i++)
         {
             var f = data.factories[i];
             if (f == null) continue;
             f.factorySystem?.GameTick();
-            f.StationAutoReplenishIfNeeded();
+            if (gameTick % 60 == 0) f.StationAutoReplenishIfNeeded();
         }
     }
 }
