@@ -168,6 +168,12 @@ public class UIControlPanelObjectEntry : ManualBehaviour
     {
         target = new ControlPanelTarget { astroId = astroId, objId = objId };
         inUse = true;
+        if (this is UIControlPanelStationEntry row)
+        {
+            var f = GameMain.data?.galaxy.PlanetById(astroId)?.factory;
+            int id = f != null ? f.entityPool[objId].stationId : 0;
+            row.station = id > 0 ? f.transport.stationPool[id] : null;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -320,6 +320,9 @@ public class StationTests : IDisposable
         var rd = Row<UIControlPanelDispenserEntry>(NewDistributor().entityId);
         var rm = Row<UIControlPanelAdvancedMinerEntry>(NewStation(proto: MinerProto, veinCollector: true).entityId);
         Assert.All(new UIControlPanelObjectEntry[] { ra, rb, rd, rm }, r => Assert.True(CopyButton(r).gameObject.activeSelf));
+        int collector = World.Entity(StationProto, Vector3.zero);
+        World.Factory.transport.NewStationComponent(collector, new PrefabDesc { isCollectStation = true });
+        Assert.False(CopyButton(Row<UIControlPanelStationEntry>(collector)).gameObject.activeSelf);
 
         Assert.Equal("Copied: Logistics Station", Click(CopyButton(ra)));
         ra._OnUpdate();
