@@ -401,10 +401,12 @@ public class FactorySystem
     public PlanetFactory factory;
     public MinerComponent[] minerPool = new MinerComponent[16];
     public int minerCursor = 1;
+    // Ids of removed miners, given to the next new ones.
+    private readonly Stack<int> minerRecycle = new Stack<int>();
 
     public int NewMinerComponent(int entityId, EMinerType type, int productId, int period)
     {
-        int id = minerCursor++;
+        int id = minerRecycle.Count > 0 ? minerRecycle.Pop() : minerCursor++;
         minerPool[id] = new MinerComponent { id = id, entityId = entityId, type = type, productId = productId, period = period };
         factory.entityPool[entityId].minerId = id;
         return id;
@@ -418,6 +420,7 @@ public class FactorySystem
     {
         factory.entityPool[minerPool[id].entityId].minerId = 0;
         minerPool[id] = default(MinerComponent);
+        minerRecycle.Push(id);
     }
 
     public void GameTick()
