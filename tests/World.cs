@@ -14,7 +14,7 @@ using Xunit;
 
 public static class World
 {
-    public static readonly Plugin Plugin;
+    public static Plugin Plugin;
 
     static World()
     {
