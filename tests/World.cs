@@ -14,7 +14,7 @@ using Xunit;
 
 public static class World
 {
-    public static Plugin Plugin { get; private set; }
+    public static Plugin Plugin { get; internal set; }
 
     static World()
     {
