@@ -29,10 +29,7 @@ namespace BepInEx
         public static string ConfigPath { get; set; }
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-    }
+    public class PluginInfo { }
 
     // The plug-in's config is <config folder>/<GUID>.cfg and its log source carries its name.
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -42,7 +39,7 @@ namespace BepInEx
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
             Logger = new ManualLogSource(meta.Name);
-            Bootstrap.Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+            Bootstrap.Chainloader.PluginInfos[meta.GUID] = new PluginInfo();
         }
 
         public ConfigFile Config { get; }
@@ -120,8 +117,6 @@ namespace BepInEx.Configuration
                 }
             }
         }
-
-        public string ConfigFilePath { get { return path; } }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {

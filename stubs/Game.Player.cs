@@ -108,7 +108,7 @@ public class StorageComponent
 
     public int id, entityId, size, bans;
     public GRID[] grids;
-    public StorageComponent previousStorage, nextStorage, bottomStorage;
+    public StorageComponent previousStorage, bottomStorage;
 
     public StorageComponent(int size)
     {

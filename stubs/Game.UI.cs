@@ -121,7 +121,6 @@ public class UIReplicatorWindow : ManualBehaviour
     public bool isInstantItem;
     public int columns = 14, rows = 8;
 
-    public void SetType(int type) { currentType = type; }
     public void Select(RecipeProto recipe) { selectedRecipe = recipe; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

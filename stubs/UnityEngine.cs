@@ -220,7 +220,6 @@ namespace UnityEngine
 
         public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
         public int childCount { get { return children.Count; } }
-        public Transform GetChild(int index) { return children[index]; }
 
         internal override Component CloneComponent()
         {
@@ -267,7 +266,6 @@ namespace UnityEngine
             get { return parentTransform == null ? localPosition : parentTransform.position + localPosition; }
             set { localPosition = parentTransform == null ? value : value - parentTransform.position; }
         }
-        public Vector3 TransformPoint(Vector3 p) { return position + p; }
         public Vector3 InverseTransformPoint(Vector3 p) { return p - position; }
         public Vector3 TransformVector(Vector3 v) { return v; }
     }
@@ -390,7 +388,6 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
         public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
-        public Color32 GetPixel32(int x, int y) { return pixels[y * width + x]; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
