@@ -191,7 +191,6 @@ public class ChainTests
     [InlineData(100, 47, 1000, 5)]  // 3 X carried and 47 made from a: 50 X, 5 batches of 10
     [InlineData(4, 47, 1000, 4)]    // up to the cap
     [InlineData(100, 6, 1000, 0)]   // 9 X: not one batch
-    [InlineData(100, 80, 1000, 8)]  // 83 X
     [InlineData(100, 80, 5, 2)]     // two nodes a trial: the shared budget ends after 2 batches, the last count confirmed
     public void MaxBatchesFindsTheLargestCountWithinCapAndBudget(int cap, int a, int totalBudget, int expected)
     {

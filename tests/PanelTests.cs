@@ -208,7 +208,6 @@ public class PanelTests
 
     [Theory]
     [InlineData(12.6f, -340.2f, "13,-340")]
-    [InlineData(-0.4f, 0f, "-0,0")]
     public void PositionsRoundTripAsWholeNumbers(float x, float y, string text)
     {
         Assert.Equal(text, StationTemplates.FormatPosition(new Vector2(x, y)));

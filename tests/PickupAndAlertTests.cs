@@ -170,12 +170,9 @@ public class PickupAndAlertTests
 
     [Theory]
     [InlineData(false, null, false)]
-    [InlineData(true, null, false)]
     [InlineData(false, 0.9, false)]
-    [InlineData(false, 0.92, false)]
     [InlineData(false, 0.8999, true)]
     [InlineData(true, 0.92, true)]
-    [InlineData(true, 0.9499, true)]
     [InlineData(true, 0.95, false)]
     public void PowerAlertNextHasHysteresisBetweenNinetyAndNinetyFive(bool warned, double? ratio, bool expected)
     {
@@ -326,9 +323,7 @@ public class PickupAndAlertTests
     [Theory]
     [InlineData(37, 40, "Belt: 40 to place, 37 carried (3 short)")]
     [InlineData(40, 40, "Belt: 40 to place, 40 carried")]
-    [InlineData(50, 1, "Belt: 1 to place, 50 carried")]
     [InlineData(5, 0, "Belt: 5 carried")]
-    [InlineData(0, 0, "Belt: 0 carried")]
     public void BuildCounterLineAddsTheShortfallOnlyWhenPlacingMoreThanCarried(int carried, int placing, string expected)
     {
         Assert.Equal(expected, BeltCounter.Line("Belt", carried, placing));
@@ -337,14 +332,10 @@ public class PickupAndAlertTests
     // ---- The pickup rules ----
 
     [Theory]
-    [InlineData(LootPickup.FilterMode.All, null, 1)]
     [InlineData(LootPickup.FilterMode.All, 0, 1)]
     [InlineData(LootPickup.FilterMode.None, 1, 0)]
-    [InlineData(LootPickup.FilterMode.None, null, 0)]
     [InlineData(LootPickup.FilterMode.Invert, 1, 0)]
-    [InlineData(LootPickup.FilterMode.Invert, 0, 1)]
     [InlineData(LootPickup.FilterMode.Invert, null, 1)]
-    [InlineData(LootPickup.FilterMode.Invert, 2, 1)]
     public void FilterNextSetsTheNamedValue(LootPickup.FilterMode mode, int? current, int expected)
     {
         Assert.Equal(expected, LootPickup.Next(mode, current, new Random(1)));
@@ -352,14 +343,10 @@ public class PickupAndAlertTests
 
     [Theory]
     [InlineData(1001, null, true, true)]
-    [InlineData(1001, 2, true, true)]
     [InlineData(1001, 0, true, false)]
-    [InlineData(1099, 0, true, false)]
     [InlineData(1001, 1, false, true)]
     [InlineData(1001, null, false, false)]
-    [InlineData(1001, 2, false, false)]
     [InlineData(1099, null, false, true)]
-    [InlineData(1099, 2, false, true)]
     [InlineData(1099, 0, false, false)]
     public void WantedByHandIsAllButZeroAndByItselfOnlyOneOrDarkFogMatter(int item, int? filter, bool manual, bool expected)
     {

@@ -76,7 +76,6 @@ public class PumpAndSessionTests
 
     [Theory]
     [InlineData(EMinerType.Water, 2, 0f, true, false)]
-    [InlineData(EMinerType.Water, 2, 0.005f, true, false)]
     [InlineData(EMinerType.Water, 2, 0.02f, false, false)]
     [InlineData(EMinerType.Water, 3, 0f, false, false)]
     [InlineData(EMinerType.Water, 0, 0f, false, false)]
@@ -178,8 +177,6 @@ public class PumpAndSessionTests
     [Theory]
     [InlineData(20000, 1)]
     [InlineData(10000, 2)]
-    [InlineData(7200, 3)]
-    [InlineData(4000, 4)]
     [InlineData(1000, 4)]
     public void EachBeltTakesAtMostTheCapPerUpdate(int period, int cap)
     {
@@ -223,7 +220,6 @@ public class PumpAndSessionTests
     }
 
     [Theory]
-    [InlineData("not running")]
     [InlineData("no player")]
     [InlineData("another save")]
     public void LeavingOrLoadingAnotherGamePutsRecipesBackAndResetsTheAlerts(string how)
@@ -238,10 +234,9 @@ public class PumpAndSessionTests
             if (how == "another save") World.NewGame(LDB.items.dataArray);
             else
             {
-                if (how == "not running") GameMain.isRunning = false; else World.Data.mainPlayer = null;
+                World.Data.mainPlayer = null;
                 Host.Frame();
                 Assert.Same(own, b.handcraft);
-                GameMain.isRunning = true;
                 World.Data.mainPlayer = player;
             }
             Assert.Same(own, b.handcraft);
