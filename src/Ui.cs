@@ -2,7 +2,7 @@
  * Builds the pack's windows out of Unity UI objects: a window with its title bar and buttons on the
  * game's UI canvas, and the cards, buttons, texts, input fields and scroll areas placed in it.
  * Every element is placed by its top-left corner, y negative downward, with its size in sizeDelta.
- * The text templates are made once and only lend their style.
+ * The text templates are made once, with the font of the game's own texts, and only lend their style.
  */
 using System;
 using UnityEngine;
@@ -39,6 +39,7 @@ namespace BasicModPack
             var go = new GameObject(name, typeof(RectTransform));
             go.SetActive(false);
             var t = go.AddComponent<Text>();
+            t.font = UIRoot.instance.uiGame.generatorWindow.GetComponentInChildren<Text>(true).font;
             t.fontSize = size;
             t.color = color;
             return t;
@@ -74,7 +75,7 @@ namespace BasicModPack
             caption.fontSize = 16;
             if (dragHandle)
             {
-                var strip = Card(root, Vector2.zero, new Vector2(width, 40f), Color.clear);
+                var strip = Card(root, Vector2.zero, new Vector2(width - 70f, 40f), Color.clear);
                 strip.raycastTarget = true;
                 strip.gameObject.AddComponent<DragHandle>();
             }
@@ -133,6 +134,7 @@ namespace BasicModPack
         public static Text NewText(Text template, Transform parent, Vector2 pos, Vector2 size, TextAnchor anchor, string text)
         {
             var t = NewRect("text", parent, pos, size).gameObject.AddComponent<Text>();
+            t.font = template.font;
             t.fontSize = template.fontSize;
             t.color = template.color;
             t.horizontalOverflow = template.horizontalOverflow;
@@ -149,6 +151,7 @@ namespace BasicModPack
             image.color = Well;
             var input = rt.gameObject.AddComponent<InputField>();
             input.targetGraphic = image;
+            input.textComponent = NewText(ValueTpl, rt, new Vector2(6f, 0f), new Vector2(size.x - 12f, size.y), TextAnchor.MiddleLeft, "");
             input.characterLimit = characterLimit;
             return input;
         }

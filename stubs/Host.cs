@@ -14,6 +14,9 @@ public static class Host
 
     public static UIGame UI { get { return UIRoot.instance?.uiGame; } }
 
+    // The font of the game's own texts.
+    public static readonly Font GameFont = new Font { name = "Game UI Font" };
+
     private static RectTransform Child(string name, Transform parent, Vector2 pos, Vector2 size, params System.Type[] types)
     {
         var rt = (RectTransform)new GameObject(name, new[] { typeof(RectTransform) }.Concat(types).ToArray()).transform;
@@ -32,7 +35,8 @@ public static class Host
         return rt;
     }
 
-    // A 1920x1080 overlay canvas holding the game UI and its windows, the windows closed.
+    // A 1920x1080 overlay canvas holding the game UI and its windows, the windows closed; the
+    // generator window's title is a Text in the game's font.
     public static void CreateUI()
     {
         var canvas = (RectTransform)new GameObject("Overlay Canvas", typeof(RectTransform), typeof(Canvas)).transform;
@@ -45,6 +49,7 @@ public static class Host
         var ui = root.uiGame = game.gameObject.AddComponent<UIGame>();
         var windows = Stretch("Windows", game);
         ui.generatorWindow = Child("Generator Window", windows, new Vector2(600f, -200f), new Vector2(500f, 400f), typeof(UIGeneratorWindow)).GetComponent<UIGeneratorWindow>();
+        Child("title", ui.generatorWindow.transform, new Vector2(20f, -10f), new Vector2(300f, 24f), typeof(Text)).GetComponent<Text>().font = GameFont;
         ui.lootFilter = Child("Loot Filter", windows, new Vector2(600f, -200f), new Vector2(500f, 400f), typeof(UILootFilter)).GetComponent<UILootFilter>();
         var station = Child("Station Window", windows, new Vector2(400f, -150f), new Vector2(600f, 700f), typeof(UIStationWindow), typeof(Image));
         ui.stationWindow = station.GetComponent<UIStationWindow>();

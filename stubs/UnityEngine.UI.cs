@@ -88,8 +88,10 @@ namespace UnityEngine.UI
 
     // Preferred sizes as a monospaced font would give them: each character half the font size
     // wide, each line 1.2 font sizes high; wrapped text breaks between words at the rect's width.
+    // As in Unity, a Text draws only with a font; one added by AddComponent has none.
     public class Text : MaskableGraphic
     {
+        public Font font;
         public string text = "";
         public int fontSize = 14;
         public TextAnchor alignment;
@@ -145,22 +147,33 @@ namespace UnityEngine.UI
         public ContentType contentType;
         public int characterLimit;
         public SubmitEvent onEndEdit = new SubmitEvent();
+        public Text textComponent;
 
+        // As in Unity, the field shows its text only through a text component with a font.
         public string text
         {
             get { return value; }
-            set { this.value = characterLimit > 0 && value != null && value.Length > characterLimit ? value.Substring(0, characterLimit) : value ?? ""; }
+            set
+            {
+                this.value = characterLimit > 0 && value != null && value.Length > characterLimit ? value.Substring(0, characterLimit) : value ?? "";
+                if (textComponent != null && textComponent.font != null) textComponent.text = this.value;
+            }
         }
 
         // The field being typed in, if any.
         public static InputField focused { get; private set; }
 
-        public void ActivateInputField() { focused = this; }
+        // As in Unity, a field without a text component with a font can't be typed into.
+        public void ActivateInputField()
+        {
+            if (textComponent != null && textComponent.font != null) focused = this;
+        }
 
-        // Leaving the field ends the edit, which reports the text to onEndEdit.
+        // Leaving the field being typed in ends the edit, which reports the text to onEndEdit.
         public void DeactivateInputField()
         {
-            if (focused == this) focused = null;
+            if (focused != this) return;
+            focused = null;
             onEndEdit.Invoke(text);
         }
     }

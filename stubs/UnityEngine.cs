@@ -402,6 +402,8 @@ namespace UnityEngine
         }
     }
 
+    public class Font : Object { }
+
     public class Material : Object
     {
         public readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();

@@ -22,6 +22,7 @@ public class PanelTests
         Assert.True(World.Panel.activeSelf);
         foreach (var t in new[] { "One-time actions", "Apply all", "Always on", "Upgrade in range", "Craftable frames", "B + LeftControl + LeftShift opens this panel. Actions work within your construction range; switches and the language are kept in the config file." })
             Assert.Contains(t, texts);
+        Assert.All(World.Panel.GetComponentsInChildren<Text>(true), t => Assert.Same(Host.GameFont, t.font));
         Host.Press(KeyCode.B, KeyCode.LeftControl, KeyCode.LeftShift);
         Assert.False(World.Panel.activeSelf);
     }
@@ -39,13 +40,14 @@ public class PanelTests
         World.OpenPanel();
         Assert.False(World.Panel.activeSelf);
         Host.UI.gameObject.SetActive(true);
-        var field = new GameObject("field", typeof(RectTransform)).AddComponent<InputField>();
+        World.OpenPanel();
+        var field = World.Panel.GetComponentInChildren<InputField>();
         field.ActivateInputField();
         Host.Press(KeyCode.B, KeyCode.LeftControl, KeyCode.LeftShift);
-        Assert.False(World.Panel.activeSelf);
-        field.DeactivateInputField();
-        World.OpenPanel();
         Assert.True(World.Panel.activeSelf);
+        field.DeactivateInputField();
+        Host.Press(KeyCode.B, KeyCode.LeftControl, KeyCode.LeftShift);
+        Assert.False(World.Panel.activeSelf);
     }
 
     [Fact]
@@ -133,12 +135,14 @@ public class PanelTests
         var box = World.Panel.GetComponentInChildren<InputField>();
         try
         {
+            box.ActivateInputField();
             box.text = " 7 ";
             box.DeactivateInputField();
             Assert.Equal("7", limit.Value.Value);
+            box.ActivateInputField();
             box.text = "-5";
             box.DeactivateInputField();
-            Assert.Equal("0", box.text);
+            Assert.Equal("0", box.textComponent.text);
             Assert.Equal("0", limit.Value.Value);
             Assert.Contains("Storage limit slots = 0", ConfigText);
         }

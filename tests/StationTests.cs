@@ -92,9 +92,12 @@ public class StationTests : IDisposable
         var win = Open(a);
         Assert.True(win.activeSelf);
         Assert.False(win.transform.Find("panel-bg/btn-box/menu-wnd-btn").gameObject.activeSelf);
+        Assert.All(win.GetComponentsInChildren<Text>(true), t => Assert.Same(Host.GameFont, t.font));
         var name = win.GetComponentInChildren<InputField>();
-        Assert.Equal("Template 1", name.text);
+        Assert.Equal("Template 1", name.textComponent.text);
+        name.ActivateInputField();
         name.text = "Mine";
+        name.DeactivateInputField();
         Assert.Equal("Template saved: Mine", Click(Button(win, "Save")));
         var line = Assert.Single(File.ReadAllLines(TemplateFile));
         Assert.StartsWith("Mine\t2103\t1101,1,2,200,0,0,1102,1,2,300", line);
