@@ -1110,7 +1110,7 @@ namespace BasicModPack
             if (includeExtra && forge.extraItems?.items != null)
                 foreach (var item in forge.extraItems.items) Add(item.Key, item.Value);
             long h = target.Count;
-            foreach (var item in target) h ^= (long)item.Key * 1000003 ^ item.Value * 1000033;
+            foreach (var item in target) h ^= ((long)item.Key * 1000003 ^ item.Value) * 1000033;
             return h;
         }
 
@@ -1780,7 +1780,7 @@ namespace BasicModPack
             {
                 int current = (int)Math.Min(stockNow, int.MaxValue);
                 simItemCache[key] = new SimEntry { Cap = cap, Value = current };
-                return current;
+                return cap;
             }
 
             if ((enableCanonicalChain ? LiveCandidates(itemId) : EmptyRecipes).Count == 0)
@@ -1804,7 +1804,7 @@ namespace BasicModPack
                 enableCanonicalChain ? (Func<int, List<RecipeProto>>)LiveCandidates : NoCandidates,
                 OriginalHandcraftOf, MaxSimulationRounds);
             simItemCache[key] = new SimEntry { Cap = cap, Value = value };
-            return value;
+            return Math.Min(value, cap);
         }
 
         /// <summary>

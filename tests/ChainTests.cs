@@ -49,7 +49,7 @@ public class ChainTests
     [Fact]
     public void BestChainRecipeSwapsInputsRaisesAnswersQueuesTheChainAndIsUndoneWhenOff()
     {
-        var forge = NewGame(10, 0, IngotOre, IngotCopper, Circuit, Product);
+        var forge = NewGame(10, 10, IngotOre, IngotCopper, Circuit, Product);
         var ingot = LDB.items.Select(1101);
         var enabled = World.Feature("Best chain recipe").Enabled;
         int errors = World.Errors.Count();
@@ -62,6 +62,12 @@ public class ChainTests
             Assert.True(forge.TryAddTask(3, 3, true));
             Assert.Empty(forge.bottleneckItems);
             Assert.False(forge.TryAddTask(3, 4, false));
+            // 6 copper and 6 drops gone, two equal counts before and after: 4 copper make one circuit.
+            World.Player.package.TakeItem(1002, 6, out _);
+            World.Player.package.TakeItem(5201, 6, out _);
+            for (int i = 0; i < 12; i++) Host.Frame();
+            Assert.Equal(1, forge.PredictTaskCount(3, 10, false));
+            World.Player.package.AddItem(1002, 6, 0, out _);
             var test = new StorageComponent(4);
             test.AddItem(1002, 4, 0, out _);
             Assert.True(forge.TryTaskWithTestPackage(3, 1, test));
