@@ -88,11 +88,11 @@ namespace BasicModPack
         /// Keys of the shortfalls seen on the previous poll; scratch collects this poll's keys, and
         /// the two sets are swapped afterwards.
         /// </summary>
-        static HashSet<long> short_ = new HashSet<long>();
+        static HashSet<long> shortfalls = new HashSet<long>();
         static HashSet<long> scratch = new HashSet<long>();
         static readonly List<string> news = new List<string>();
 
-        public static void Reset() { data = null; short_.Clear(); scratch.Clear(); news.Clear(); nextTick = 0; }
+        public static void Reset() { data = null; shortfalls.Clear(); scratch.Clear(); news.Clear(); nextTick = 0; }
 
         public static void Tick()
         {
@@ -102,7 +102,7 @@ namespace BasicModPack
             // With no game loaded, all state is dropped, so a later load starts with nothing
             // remembered.
             if (g?.factories == null || GameMain.history == null) { Reset(); return; }
-            if (!ReferenceEquals(g, data)) { data = g; short_.Clear(); }   // rebuilt data means a fresh save
+            if (!ReferenceEquals(g, data)) { data = g; shortfalls.Clear(); }   // rebuilt data means a fresh save
             // When false, the warper count is ignored and only vessels matter.
             bool canWarp = GameMain.history.logisticShipWarpDrive;
             scratch.Clear(); news.Clear();
@@ -130,11 +130,11 @@ namespace BasicModPack
                     // index is below 2^22.
                     long key = ((long)factory.planetId << 24) | ((uint)i << 2) | (uint)reason;
                     scratch.Add(key);
-                    if (!short_.Contains(key)) news.Add(Name(factory, s) + " (" + Lang.T(reason == 1 ? "vessels" : "warpers") + ")");
+                    if (!shortfalls.Contains(key)) news.Add(Name(factory, s) + " (" + Lang.T(reason == 1 ? "vessels" : "warpers") + ")");
                 }
             }
-            HashSet<long> was = short_;
-            short_ = scratch; scratch = was;                               // whatever did not recompute is recovered
+            HashSet<long> was = shortfalls;
+            shortfalls = scratch; scratch = was;                               // whatever did not recompute is recovered
             if (news.Count == 0) return;                                   // only new shortfalls interrupt
             // Lists at most three names; with five new shortfalls, the first three are joined and
             // "and 2 more" is appended.
@@ -196,12 +196,12 @@ namespace BasicModPack
                     if (action.DoUpgradeObject(id, best, 0, out _)) count++;
                 }
             // When the inventory fills up, the message reports the count even if it is zero.
-            return count > 0 || full ? Lang.F(full ? "Upgrade: {0} upgraded; stopped, inventory full." : "Upgrade: {0} upgraded.", (object)count)
+            return count > 0 || full ? Lang.F(full ? "Upgrade: {0} upgraded; stopped, inventory full." : "Upgrade: {0} upgraded.", count)
                 : Lang.T("Upgrade: nothing to upgrade in range.");
         }
 
         // Best grade you actually hold.
-        public static int BestGrade(int grade, int[] upgrades, System.Func<int, int> count)
+        public static int BestGrade(int grade, int[] upgrades, Func<int, int> count)
         {
             // Entry i-1 holds the item for grade i, and scanning down from the top returns the
             // highest held grade above the current one. With grade 1, three entries and only the

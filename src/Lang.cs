@@ -207,8 +207,8 @@ namespace BasicModPack
             // initializers, so a key written twice keeps only its last array and no error is
             // raised.
             int i = (int)Current - 1;
-            return i >= 0 && texts.TryGetValue(english, out var languages) && i < languages.Length
-                ? languages[i]
+            return i >= 0 && texts.TryGetValue(english, out var translations) && i < translations.Length
+                ? translations[i]
                 : english;
         }
 

@@ -467,21 +467,20 @@ namespace BasicModPack
                 // box and 96 for an extra Apply. For Pick up drops this is 98+96=194, leaving
                 // 532-10-194-10=318 for the texts; a plain switch leaves 414.
                 var right = 98f + (f.Value != null ? 72f : 0f) + (hasRun ? 96f : 0f);
-                var text = width - 10f - right - 10f;
+                var textWidth = width - 10f - right - 10f;
                 var rowBg = Ui.Card(content, new Vector2(0f, y), new Vector2(width, 60f), Ui.Well);
-                var title = Ui.NewText(Ui.ValueTpl, content, new Vector2(10f, y - 6f), new Vector2(text, 22f), TextAnchor.MiddleLeft, Lang.T(f.Name));
+                var title = Ui.NewText(Ui.ValueTpl, content, new Vector2(10f, y - 6f), new Vector2(textWidth, 22f), TextAnchor.MiddleLeft, Lang.T(f.Name));
                 title.color = Ui.Ink;
                 title.fontSize = 16;
-                var desc = Ui.NewText(Ui.LabelTpl, content, new Vector2(10f, y - 27f), new Vector2(text, 0f),
+                var desc = Ui.NewText(Ui.LabelTpl, content, new Vector2(10f, y - 27f), new Vector2(textWidth, 0f),
                     TextAnchor.UpperLeft, Lang.T(f.Description));
                 desc.horizontalOverflow = HorizontalWrapMode.Wrap;
                 desc.fontSize = 12;
-                var desch = Ui.TextHeight(desc, text);
-                desc.rectTransform.sizeDelta = new Vector2(text, desch);
-                var baseH = 60f;
+                var desch = Ui.TextHeight(desc, textWidth);
+                desc.rectTransform.sizeDelta = new Vector2(textWidth, desch);
                 // A row is at least 60 high and grows with the wrapped description, which starts
                 // 27 below the row top; a 40-high description gives 27+40+4=71.
-                var rowH = Mathf.Max(baseH, 27f + desch + 4f);
+                var rowH = Mathf.Max(60f, 27f + desch + 4f);
                 // Centres the 28-high buttons vertically: with rowH 71 they sit (71-28)/2=21.5
                 // below the row top.
                 var btnY = y - (rowH - 28f) / 2f;
@@ -523,7 +522,7 @@ namespace BasicModPack
                     applies[f] = Ui.NewButton(content, new Vector2(btnX, btnY), new Vector2(88f, 28f), Lang.T("Apply"),
                         delegate { UIRealtimeTip.Popup(SafeRun(f), true, 0); });
                 }
-                var rowNextY = rowH;
+                var totalH = rowH;
                 if (f.Row != null)
                 {
                     var rowY = y - rowH;
@@ -544,12 +543,12 @@ namespace BasicModPack
                         Ui.NewButton(content, new Vector2(rowLeft + i * (bw + rowGap), rowY), new Vector2(bw, 24f),
                             Lang.T(f.Row[i].Key), delegate { UIRealtimeTip.Popup(run(), true, 0); });
                     }
-                    rowNextY += 32f;
+                    totalH += 32f;
                 }
                 // The background is stretched over the row plus its optional 32-high filter line,
                 // and the next row starts 6 further down.
-                rowBg.rectTransform.sizeDelta = new Vector2(width, rowNextY);
-                y -= rowNextY + 6f;
+                rowBg.rectTransform.sizeDelta = new Vector2(width, totalH);
+                y -= totalH + 6f;
             }
 
             Section("One-time actions", "Apply all", ApplyAll);
@@ -574,12 +573,12 @@ namespace BasicModPack
             // The hint goes under the scroll area, which starts 70 below the window top, with a
             // gap of 10.
             var hintY = -70f - h - 10f;
-            var hint = Ui.NewText(Ui.LabelTpl, root, new Vector2(24f, hintY), new Vector2(532f, 0f), TextAnchor.UpperLeft,
+            var hint = Ui.NewText(Ui.LabelTpl, root, new Vector2(24f, hintY), new Vector2(width, 0f), TextAnchor.UpperLeft,
                 Lang.F("{0} opens this panel. Actions work within your construction range; switches and the language are kept in the config file.", hotkey.Value));
             hint.fontSize = 12;
             hint.horizontalOverflow = HorizontalWrapMode.Wrap;
-            var hh = Ui.TextHeight(hint, 532f);
-            hint.rectTransform.sizeDelta = new Vector2(532f, hh);
+            var hh = Ui.TextHeight(hint, width);
+            hint.rectTransform.sizeDelta = new Vector2(width, hh);
             // The window height covers everything down to the hint's bottom plus a 24 margin.
             root.sizeDelta = new Vector2(580f, -hintY + hh + 24f);
             StationTemplates.ClampToParent(root);
