@@ -63,11 +63,11 @@ namespace BasicModPack {
 		static GameObject plusBar;           // the extra bar the fold button shows as a +
 
 		const float Width = 300f;    // window width
-		const float Pad = 24f;       // bottom clearance under the list
+		const float Pad = 24f;       // side margin of the controls and the list
 		const float Row = 30f;       // one list row
 		const float ListTop = -118f; // list top offset from the top
 
-		const float Bottom = 24f;
+		const float Bottom = 24f;    // bottom clearance under the list
 
 		// From this many templates, the fold button folds the list and unfolds it.
 		public const int FoldFrom = 3;
@@ -230,9 +230,9 @@ namespace BasicModPack {
 			if (shift != Vector2.zero) { window.position += parent.TransformVector(shift); }
 
 			// Kept flat on the canvas.
-			var z = window.localPosition;
-			if (z.z != 0f) {
-				window.localPosition = new Vector3(z.x, z.y, 0f);
+			var local = window.localPosition;
+			if (local.z != 0f) {
+				window.localPosition = new Vector3(local.x, local.y, 0f);
 			}
 		}
 
@@ -246,10 +246,10 @@ namespace BasicModPack {
 		// The window's height for a list of so many, folded or not, the
 		// controls, the list and the clearance under it.
 		public static float Height(int count, bool fold) {
-			// 118 is the space above the list, the same as ListTop. Height(12, false) is 118 +
+			// -ListTop, 118, is the space above the list. Height(12, false) is 118 +
 			// 8·30 + 24 = 382, and Height(0, false) is 172, since an empty list still takes one
 			// row.
-			return 118f + Rows(count, fold) * Row + Pad;
+			return -ListTop + Rows(count, fold) * Row + Bottom;
 		}
 
 		// Every template there is, read from the file the first time wanted.
@@ -559,12 +559,12 @@ namespace BasicModPack {
 			// 1101 leave the third as 0; ids of zero or below are never counted. n is capped by
 			// the array length, so 384 values allow at most 64 slots.
 			if (p == null || slotCount <= 0) { return; }
-			var take = new HashSet<int>();
+			var seen = new HashSet<int>();
 			int n = Math.Min(slotCount, p.Length / 6);
 			for (int slot = 0; slot < n; slot++) {
 				int i = slot * 6;
 				int id = p[i];
-				if (id > 0 && !take.Add(id)) { p[i] = 0; }
+				if (id > 0 && !seen.Add(id)) { p[i] = 0; }
 			}
 		}
 
@@ -639,32 +639,32 @@ namespace BasicModPack {
 			// bar in the close X's look, with a second bar making it a +. The
 			// menu's scripts and listeners are taken off.
 			buttonBox = (RectTransform)root.Find("panel-bg/btn-box");
-			var item = buttonBox.Find("menu-wnd-btn");
-			var folder = item.GetComponentsInChildren<Image>(true).First(i => i.name == "mbicon");
-			var closeBar = item.parent.Find("close-wnd-btn/x-icon").GetComponent<Image>();
-			folder.sprite = null;
-			folder.material = closeBar.material;
-			folder.color = closeBar.color;
-			folder.rectTransform.sizeDelta = new Vector2(12f, 2f);
-			folder.rectTransform.anchoredPosition = new Vector2(2f, 0f);
-			var plus = UnityEngine.Object.Instantiate(folder, folder.transform.parent, false);
+			var menuButton = buttonBox.Find("menu-wnd-btn");
+			var foldBar = menuButton.GetComponentsInChildren<Image>(true).First(i => i.name == "mbicon");
+			var closeBar = menuButton.parent.Find("close-wnd-btn/x-icon").GetComponent<Image>();
+			foldBar.sprite = null;
+			foldBar.material = closeBar.material;
+			foldBar.color = closeBar.color;
+			foldBar.rectTransform.sizeDelta = new Vector2(12f, 2f);
+			foldBar.rectTransform.anchoredPosition = new Vector2(2f, 0f);
+			var plus = UnityEngine.Object.Instantiate(foldBar, foldBar.transform.parent, false);
 			plus.rectTransform.sizeDelta = new Vector2(2f, 12f);
 			plusBar = plus.gameObject;                    // shown while the list is folded
-			foreach (var g in item.GetComponentsInChildren<UIGenericMenuButton>(true)) {
+			foreach (var g in menuButton.GetComponentsInChildren<UIGenericMenuButton>(true)) {
 				UnityEngine.Object.DestroyImmediate(g);
 			}
-			foreach (var b in item.GetComponentsInChildren<Button>(true)) {
+			foreach (var b in menuButton.GetComponentsInChildren<Button>(true)) {
 				// A new event object drops every listener the old one had.
 				b.onClick = new Button.ButtonClickedEvent();
 				b.interactable = true;
 			}
 			// Only the first UIButton gets the toggle. ListCount is used because the count lives
 			// only in which rows are active.
-			item.GetComponentInChildren<UIButton>(true).onClick += _ => {
+			menuButton.GetComponentInChildren<UIButton>(true).onClick += _ => {
 				folded.Value = !folded.Value;
 				Layout(ListCount());
 			};
-			foreach (var u in item.GetComponentsInChildren<UIButton>(true)) {
+			foreach (var u in menuButton.GetComponentsInChildren<UIButton>(true)) {
 				u.tips.tipTitle = Lang.T("Fold or unfold");
 				u.tips.tipText = Lang.T("Shows one template, or the whole list.");
 			}
@@ -672,23 +672,23 @@ namespace BasicModPack {
 			// The name field and its save button, the list below, scrolled and
 			// foldable when there are three or more.
 			body = new GameObject("body", typeof(RectTransform));
-			var b2 = (RectTransform)body.transform;
-			b2.SetParent(root, false);
-			Ui.Place(b2, new Vector2(0f, 0f), new Vector2(Width, 0f));
+			var bodyRect = (RectTransform)body.transform;
+			bodyRect.SetParent(root, false);
+			Ui.Place(bodyRect, new Vector2(0f, 0f), new Vector2(Width, 0f));
 			const float innerWidth = Width - 2f * Pad;
 			var nameSize = new Vector2(innerWidth - 72f, 26f);
-			// At y -52, -86 and -118 sit the name field, the info line and the list; 118 is also
-			// the constant in Height.
-			nameInput = Ui.NewInput(b2, new Vector2(Pad, -52f), nameSize, 40);
-			Ui.NewButton(b2, new Vector2(Pad + nameSize.x + 6f, -52f), new Vector2(66f, 26f), Lang.T("Save"), Save);
-			infoText = Ui.NewText(Ui.LabelTpl, b2, new Vector2(Pad, -86f), new Vector2(innerWidth, 22f), TextAnchor.MiddleLeft, "");
+			// At y -52, -86 and ListTop (-118) sit the name field, the info line and the list;
+			// Height also counts from ListTop.
+			nameInput = Ui.NewInput(bodyRect, new Vector2(Pad, -52f), nameSize, 40);
+			Ui.NewButton(bodyRect, new Vector2(Pad + nameSize.x + 6f, -52f), new Vector2(66f, 26f), Lang.T("Save"), Save);
+			infoText = Ui.NewText(Ui.LabelTpl, bodyRect, new Vector2(Pad, -86f), new Vector2(innerWidth, 22f), TextAnchor.MiddleLeft, "");
 			infoText.fontSize = 12;
 
 			// The list, in a masked viewport with a scrollbar to the right of it.
-			var viewportGo = Ui.Card(b2, new Vector2(Pad, ListTop), new Vector2(innerWidth, Row), Color.clear);
-			viewportGo.raycastTarget = true;
-			viewport = viewportGo.rectTransform;
-			viewportGo.gameObject.AddComponent<RectMask2D>();
+			var viewportImage = Ui.Card(bodyRect, new Vector2(Pad, ListTop), new Vector2(innerWidth, Row), Color.clear);
+			viewportImage.raycastTarget = true;
+			viewport = viewportImage.rectTransform;
+			viewportImage.gameObject.AddComponent<RectMask2D>();
 			var contentGo = new GameObject("content", typeof(RectTransform));
 			content = (RectTransform)contentGo.transform;
 			content.SetParent(viewport, false);
@@ -697,7 +697,7 @@ namespace BasicModPack {
 			content.pivot = new Vector2(0.5f, 1f);
 			content.anchoredPosition = Vector2.zero;
 			content.sizeDelta = Vector2.zero;
-			scroll = viewportGo.gameObject.AddComponent<WheelScroll>();
+			scroll = viewportImage.gameObject.AddComponent<WheelScroll>();
 			scroll.horizontal = false;
 			scroll.movementType = ScrollRect.MovementType.Clamped;
 			scroll.scrollSensitivity = Row;
@@ -740,23 +740,23 @@ namespace BasicModPack {
 		static Scrollbar Scrollbar(RectTransform viewport) {
 			// Made under the viewport's parent, anchored top-left and 4 units right of the
 			// viewport; its size is zero until Layout gives it 5 by the viewport's height.
-			var trackGo = Ui.Card(viewport.parent, Vector2.zero, Vector2.zero, Ui.Well);
-			trackGo.raycastTarget = true;
-			var track = trackGo.rectTransform;
+			var trackImage = Ui.Card(viewport.parent, Vector2.zero, Vector2.zero, Ui.Well);
+			trackImage.raycastTarget = true;
+			var track = trackImage.rectTransform;
 			track.anchorMin = track.anchorMax = new Vector2(0f, 1f);
 			track.pivot = new Vector2(0f, 1f);
 			track.anchoredPosition = viewport.anchoredPosition + new Vector2(viewport.sizeDelta.x + 4f, 0f);
-			var handleGo = Ui.Card(track, Vector2.zero, Vector2.zero, Ui.Soft);
-			handleGo.raycastTarget = true;
-			var handle = handleGo.rectTransform;
+			var handleImage = Ui.Card(track, Vector2.zero, Vector2.zero, Ui.Soft);
+			handleImage.raycastTarget = true;
+			var handle = handleImage.rectTransform;
 			handle.anchorMin = Vector2.zero;
 			handle.anchorMax = Vector2.one;
 			handle.offsetMax = handle.offsetMin = Vector2.zero;
 			// The handle fills the track, and the Scrollbar moves its anchors; bottom-to-top
 			// matches the ScrollRect's vertical value, where 1 is the top.
-			var bar = trackGo.gameObject.AddComponent<Scrollbar>();
+			var bar = trackImage.gameObject.AddComponent<Scrollbar>();
 			bar.handleRect = handle;
-			bar.targetGraphic = handleGo;
+			bar.targetGraphic = handleImage;
 			bar.direction = UnityEngine.UI.Scrollbar.Direction.BottomToTop;
 			barRect = track;
 			return bar;
