@@ -316,14 +316,13 @@ namespace BasicModPack
                 return 0;
             }
 
-            int t = item;
+            int id = item;
             int want = missing;
-            int inc = 0;
-            package.TakeTailItems(ref t, ref want, out inc);
-            // After the call, t and want are read as the item and count actually taken; if the
+            package.TakeTailItems(ref id, ref want, out _);
+            // After the call, id and want are read as the item and count actually taken; if the
             // item differs or nothing came out, the building's counts stay unchanged, and the
             // returned inc value is discarded.
-            return t == item && want > 0 ? want : 0;
+            return id == item && want > 0 ? want : 0;
         }
 
         // A copied item that the depot below does not hold is cleared, so the

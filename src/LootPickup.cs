@@ -134,8 +134,8 @@ namespace BasicModPack
             var data = ts.trashDataPool;
             // Bounding by the cursor and both pool lengths keeps every index below valid for objs
             // and data alike.
-            var num = objs == null || data == null ? 0 : Math.Min(ts.trashCursor, Math.Min(objs.Length, data.Length));
-            if (num <= 0) return 0;
+            var last = objs == null || data == null ? 0 : Math.Min(ts.trashCursor, Math.Min(objs.Length, data.Length));
+            if (last <= 0) return 0;
 
             // How much of each item the package can still take. Partly filled stacks and empty filtered slots
             // give room for their item; empty unfiltered slots are shared by all items.
@@ -188,25 +188,25 @@ namespace BasicModPack
                 }
             }
 
-            var takes = p.controller?.actionPick?.pickFilters;
+            var filters = p.controller?.actionPick?.pickFilters;
             // The squared build range is compared with sqrMagnitude, which avoids a square root
             // per drop.
-            var range = p.mecha.buildArea * p.mecha.buildArea;
+            var range2 = p.mecha.buildArea * p.mecha.buildArea;
             var origin = p.position;
             var count = 0;
             var blocked = false;
-            for (var i = 0; i < num; i++)
+            for (var i = 0; i < last; i++)
             {
                 var item = objs[i].item;
                 // Only drops with a negative expire are taken, so a drop marked by an earlier scan
                 // is neither marked nor reserved again.
                 if (item <= 0 || objs[i].expire >= 0) continue;
                 if (data[i].landPlanetId != planet.astroId) { if (data[i].landPlanetId == 0 && data[i].nearPlanetId == planet.id) falling++; continue; }
-                var f = takes != null && takes.TryGetValue(item, out var v) ? (int?)v : null;
+                var filter = filters != null && filters.TryGetValue(item, out var v) ? (int?)v : null;
                 // The filter is checked before distance, so a far drop that is filtered out counts
                 // as kept, not far.
-                if (!Wanted(item, f, manual)) { kept++; continue; }
-                if ((objs[i].rPos - origin).sqrMagnitude > range) { far++; continue; }
+                if (!Wanted(item, filter, manual)) { kept++; continue; }
+                if ((objs[i].rPos - origin).sqrMagnitude > range2) { far++; continue; }
                 // A drop that does not fit does not stop the loop: a later drop of another item
                 // may still have room.
                 if (!TryReserve(item, objs[i].count)) { blocked = true; continue; }

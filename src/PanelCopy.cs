@@ -27,7 +27,7 @@ namespace BasicModPack
     public static class PanelCopy
     {
         /// <summary>
-        /// Used to name the clone and, in Mine, to find it again among the view button's siblings,
+        /// Used to name the clone and, in FindExisting, to find it again among the view button's siblings,
         /// so both must agree.
         /// </summary>
         const string ButtonName = "bug-copy-paste";
@@ -41,9 +41,9 @@ namespace BasicModPack
 
         static BuildingParameters clip;
         /// <summary>
-        /// clipAstro holds the factory's planetId and is compared with planetId, not astroId.
+        /// clipPlanet holds the factory's planetId and is compared with planetId, not astroId.
         /// </summary>
-        static int clipAstro, clipEntity, clipProto;
+        static int clipPlanet, clipEntity, clipProto;
         static Slot[] clipSlots;
         static long clipGroups;
         static ERemoteRoutePriority clipPriority;
@@ -61,7 +61,7 @@ namespace BasicModPack
         public static void Reset()
         {
             clip = default(BuildingParameters);
-            clipProto = clipEntity = clipAstro = 0;
+            clipProto = clipEntity = clipPlanet = 0;
             clipSlots = null;
         }
 
@@ -92,7 +92,7 @@ namespace BasicModPack
             // A destroyed Unity object compares equal to null, so a cache whose button was
             // destroyed forces a new lookup.
             if (rowCache.TryGetValue(entry, out var c) && c.Button != null) return c;
-            var b = Mine(view);
+            var b = FindExisting(view);
             if (b == null) return null;
             c = new RowCache { Button = b, Icon = FindIcon(b) };
             // ConditionalWeakTable.Add throws for a key that is already present, so any old entry
@@ -150,13 +150,13 @@ namespace BasicModPack
                 if (!Target(__instance, out _, out _) || IsCollector(__instance)) return;
                 cache.Button.gameObject.SetActive(true);
             }
-            if (!Target(__instance, out var fy, out var e0)) return;
+            if (!Target(__instance, out var factory, out var entity)) return;
             ApplyTip(cache);
 
             // Example: a row for the copied entity on the copied planet gives same = true. It
             // shows the copy icon at full alpha and is highlighted, and clicking it cancels.
-            var same = HasClip && fy.planetId == clipAstro && e0 == clipEntity;
-            var pastable = HasClip && !same && fy.entityPool[e0].protoId == clipProto;
+            var same = HasClip && factory.planetId == clipPlanet && entity == clipEntity;
+            var pastable = HasClip && !same && factory.entityPool[entity].protoId == clipProto;
 
             var img = cache.Icon;
             if (img != null)
@@ -199,7 +199,7 @@ namespace BasicModPack
             return null;
         }
 
-        static UIButton Mine(UIButton view)
+        static UIButton FindExisting(UIButton view)
         {
             var parent = view.transform.parent;
             var tr = parent == null ? null : parent.Find(ButtonName);
@@ -246,13 +246,13 @@ namespace BasicModPack
                 // The new button sits left of the view and fill buttons, one button spacing away. Without a
                 // fill button the spacing is the view button's width plus 8.
                 var fill = FillButton(entry);
-                // Example: view at x = -20 and fill at -50 give shift 30 and midX -50, so the
+                // Example: view at x = -20 and fill at -50 give shift 30 and leftX -50, so the
                 // button goes to -80. If the two share an x, shift falls under 1 and the width
                 // plus 8 is used.
                 var shift = fill != null ? Mathf.Abs(rt.anchoredPosition.x - ((RectTransform)fill.transform).anchoredPosition.x) : 0f;
                 if (shift < 1f) shift = rt.rect.width + 8f;
-                var midX = fill != null ? Mathf.Min(rt.anchoredPosition.x, ((RectTransform)fill.transform).anchoredPosition.x) : rt.anchoredPosition.x;
-                ((RectTransform)go.transform).anchoredPosition = new Vector2(midX - shift, rt.anchoredPosition.y);
+                var leftX = fill != null ? Mathf.Min(rt.anchoredPosition.x, ((RectTransform)fill.transform).anchoredPosition.x) : rt.anchoredPosition.x;
+                ((RectTransform)go.transform).anchoredPosition = new Vector2(leftX - shift, rt.anchoredPosition.y);
 
                 var img = FindIcon(b);
                 if (img != null) { img.sprite = copySprite; img.preserveAspect = true; }
@@ -299,7 +299,7 @@ namespace BasicModPack
         {
             // Nothing happens on a row that is not in use or whose target is invalid.
             if (!Enabled || !entry.inUse || !Target(entry, out var factory, out var entity)) return;
-            var same = HasClip && factory.planetId == clipAstro && entity == clipEntity;
+            var same = HasClip && factory.planetId == clipPlanet && entity == clipEntity;
             // With Shift held, the copy is replaced even when this is the copied building or a
             // valid paste target.
             if (!HasClip || VFInput.shift) { Copy(factory, entity); return; }
@@ -334,7 +334,7 @@ namespace BasicModPack
                 return;
             }
             clip = c;
-            clipAstro = f.planetId;
+            clipPlanet = f.planetId;
             clipEntity = entity;
             clipProto = f.entityPool[entity].protoId;
             // Cleared so that a non-station copy carries no slots from an earlier station copy.

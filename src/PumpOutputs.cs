@@ -65,7 +65,7 @@ namespace BasicModPack
             // Each row is rebuilt as a new array long enough for the port, so a row read earlier
             // never changes. A row that ends up all zeros is stored as null, which BeforeUpdate
             // reads as unpatched. Example: an empty row with port 2 and belt 57 becomes [0,0,57].
-            var row = rows[minerId]; var c2 = new int[System.Math.Max(port + 1, row?.Length ?? 0)]; if (row != null) Array.Copy(row, c2, row.Length); c2[port] = belt; rows[minerId] = Array.Exists(c2, b => b != 0) ? c2 : null;
+            var row = rows[minerId]; var newRow = new int[System.Math.Max(port + 1, row?.Length ?? 0)]; if (row != null) Array.Copy(row, newRow, row.Length); newRow[port] = belt; rows[minerId] = Array.Exists(newRow, b => b != 0) ? newRow : null;
             // cursor is kept at least as long as byMiner, so AfterUpdate can index it by miner id.
             if (t.cursor.Length < rows.Length) { int[] c = new int[rows.Length]; Array.Copy(t.cursor, c, t.cursor.Length); t.cursor = c; }
             t.byMiner = rows;
@@ -83,15 +83,15 @@ namespace BasicModPack
                 RestorePorts(); targets = new ConditionalWeakTable<PlanetFactory, Targets>(); var data = GameMain.data; if (data?.factories == null) return;
                 for (int n = 0; n < data.factoryCount; n++) { var f = data.factories[n]; var miners = f?.factorySystem?.minerPool; if (miners == null) continue;
                     for (int id = 1; id < f.factorySystem.minerCursor; id++) { if (miners[id].id != id || !IsPump(f, miners[id].entityId, out int _)) continue;
-                        // Side slots 1 and 2 are read, and any belt found there is recorded. saved
+                        // Side slots 1 and 2 are read, and any belt found there is recorded. onSideBelt
                         // notes whether the miner's insertTarget currently points at one of those
                         // belts.
-                        bool saved = false; for (int p = 1; p < 3; p++) { f.ReadObjectConn(miners[id].entityId, p, out var c, out int b, out _); if (c && b > 0 && f.entityPool[b].beltId > 0) { Set(f, id, p, b); saved |= miners[id].insertTarget == b; } }
-                        f.ReadObjectConn(miners[id].entityId, 0, out var mainC, out int mainBelt, out _); if (!mainC || mainBelt <= 0 || f.entityPool[mainBelt].beltId <= 0) mainBelt = 0;
+                        bool onSideBelt = false; for (int p = 1; p < 3; p++) { f.ReadObjectConn(miners[id].entityId, p, out var isOutput, out int b, out _); if (isOutput && b > 0 && f.entityPool[b].beltId > 0) { Set(f, id, p, b); onSideBelt |= miners[id].insertTarget == b; } }
+                        f.ReadObjectConn(miners[id].entityId, 0, out var mainIsOutput, out int mainBelt, out _); if (!mainIsOutput || mainBelt <= 0 || f.entityPool[mainBelt].beltId <= 0) mainBelt = 0;
                         // insertTarget is reset to the main-port belt, or to 0 if there is none.
                         // This happens when it differs and either a main belt exists or it pointed
                         // at a side belt.
-                        if (miners[id].insertTarget != mainBelt && (mainBelt > 0 || saved)) miners[id].insertTarget = mainBelt; } }
+                        if (miners[id].insertTarget != mainBelt && (mainBelt > 0 || onSideBelt)) miners[id].insertTarget = mainBelt; } }
             }
             catch (Exception e) { Plugin.Log.LogError("Pump side outputs: " + e); }
         }

@@ -42,8 +42,8 @@ namespace BasicModPack
         {
             if (need <= 0) return true;
             if (pkg?.grids == null || itemId <= 0) return false;
-            int grids = Math.Min(pkg.size, pkg.grids.Length); long room = 0;
-            for (int i = 0; i < grids; i++)
+            int gridCount = Math.Min(pkg.size, pkg.grids.Length); long room = 0;
+            for (int i = 0; i < gridCount; i++)
             {
                 var grid = pkg.grids[i];
                 if (grid.itemId == itemId) { if (grid.count < grid.stackSize && (room += grid.stackSize - grid.count) >= need) return true; }
@@ -134,9 +134,9 @@ namespace BasicModPack
             if (!Here(out var player, out var factory, out var inRange)) return Lang.T(NotLanded);
             var generators = factory.powerSystem?.genPool;
             if (generators == null || factory.entityPool == null || ItemProto.fuelNeeds == null) return Lang.T("Generators: nothing to fuel (full, or no fitting fuel carried).");
-            bool gb = HasGenesisBook();
+            bool genesisBook = HasGenesisBook();
             var gas = factory.planet?.gasItems; bool hasOxygen = gas != null && Array.IndexOf(gas, 7019) >= 0;
-            int units = 0, items = 0;
+            int fuelled = 0, items = 0;
             int count = Math.Min(factory.powerSystem.genCursor, generators.Length);
             for (int id = 1; id < count; id++)
             {
@@ -153,23 +153,23 @@ namespace BasicModPack
                     var set = ItemProto.fuelNeeds[mask]; if (set == null) continue;
                     // Picks the fitting fuel the player carries the most of. For mask 1, a fuel
                     // rejected by ThermalFuelAllowed counts as 0 and so is never picked.
-                    fuel = Most(set, i => mask == 1 && !ThermalFuelAllowed(i, gb, hasOxygen) ? 0 : player.package.GetItemCount(i)); if (fuel == 0) continue;
+                    fuel = Most(set, i => mask == 1 && !ThermalFuelAllowed(i, genesisBook, hasOxygen) ? 0 : player.package.GetItemCount(i)); if (fuel == 0) continue;
                 }
-                else if (mask == 1 && !ThermalFuelAllowed(fuel, gb, hasOxygen)) continue;
+                else if (mask == 1 && !ThermalFuelAllowed(fuel, genesisBook, hasOxygen)) continue;
                 if (fuel <= 0 || fuel > 32767) continue;
                 // want is 0 when the item has no known StackSize, so Take returns 0 and the
                 // generator is skipped.
                 int stack = LDB.items.Select(fuel)?.StackSize ?? 0, want = SafeFuelTake(stack, g.fuelCount, g.fuelInc, g.fuelMask);
-                // heat is the number of items taken, and inc is their combined inc value.
-                int heat = Take(player, fuel, want, out int inc); if (heat == 0) continue;
-                int rate = Math.Max(0, Math.Min(32767, inc));
+                // took is the number of items taken, and inc is their combined inc value.
+                int took = Take(player, fuel, want, out int inc); if (took == 0) continue;
+                int incToAdd = Math.Max(0, Math.Min(32767, inc));
                 // An empty generator gets the fuel set anew. Other generators have count and inc
                 // added, each clamped to 32767 so it fits in a short.
-                if (empty) g.SetNewFuel(fuel, (short)Math.Min(32767, heat), (short)rate);
-                else { g.fuelCount = (short)Math.Min(32767, Math.Max(0, (int)g.fuelCount) + heat); g.fuelInc = (short)Math.Min(32767, Math.Max(0, (int)g.fuelInc) + rate); }
-                units++; items += heat;
+                if (empty) g.SetNewFuel(fuel, (short)Math.Min(32767, took), (short)incToAdd);
+                else { g.fuelCount = (short)Math.Min(32767, Math.Max(0, (int)g.fuelCount) + took); g.fuelInc = (short)Math.Min(32767, Math.Max(0, (int)g.fuelInc) + incToAdd); }
+                fuelled++; items += took;
             }
-            return units > 0 ? Lang.F("Generators: {0} fuelled with {1} items.", units, items)
+            return fuelled > 0 ? Lang.F("Generators: {0} fuelled with {1} items.", fuelled, items)
                              : Lang.T("Generators: nothing to fuel (full, or no fitting fuel carried).");
         }
 
