@@ -53,10 +53,10 @@ namespace BasicModPack
         /// <summary>
         /// depth counts active forge hooks (0 or 1 in practice, because EnterCore refuses to nest).
         /// pass is bumped once per Choose walk so chosenIn can tell which items were already
-        /// decided in this walk. lastRecipeId and refinedRecipe guard repeated walks and
+        /// decided in this walk. lastRecipeId and refinedRecipeId guard repeated walks and
         /// refinements of the same target.
         /// </summary>
-        static int depth, pass, lastRecipeId, refinedRecipe;
+        static int depth, pass, lastRecipeId, refinedRecipeId;
         /// <summary>
         /// Hash of the stock last read into have by Carried; compared against several cached copies
         /// to detect inventory changes.
@@ -299,7 +299,7 @@ namespace BasicModPack
                 if (recipe == null || !GameMain.history.RecipeUnlocked(recipe.ID) || !HasPositiveInput(recipe)) return;
                 var stock = new Dictionary<int, long>();
                 ReadStock(__instance, test, HasDeliverySlotsTweaks(), true, stock);
-                if (ChainPlanner.CanPlan(recipe, count, stock, (int id) => GameMain.history.RecipeUnlocked(id), LiveCandidates, OriginalHandcraftOf, 640))
+                if (ChainPlanner.CanPlan(recipe, count, stock, (int id) => GameMain.history.RecipeUnlocked(id), LiveCandidates, OriginalHandcraftOf, ChainPlanner.DefaultPredictBudget))
                     __result = true;
             }
             catch (Exception e) { WarnOnce(e); }
@@ -351,7 +351,7 @@ namespace BasicModPack
                 if (recipe == null || !GameMain.history.RecipeUnlocked(recipe.ID) || !HasPositiveInput(recipe)) return;
                 // A null plan means no chain could cover count batches, and the native null result
                 // stands.
-                var plan = ChainPlanner.BuildPlan(recipe, count, have, (int id) => GameMain.history.RecipeUnlocked(id), LiveCandidates, OriginalHandcraftOf, 2048);
+                var plan = ChainPlanner.BuildPlan(recipe, count, have, (int id) => GameMain.history.RecipeUnlocked(id), LiveCandidates, OriginalHandcraftOf, ChainPlanner.DefaultCommitBudget);
                 if (plan == null) return;
                 var extra = new Dictionary<int, long>();
                 if (__instance.extraItems?.items != null)
@@ -406,7 +406,7 @@ namespace BasicModPack
             planUndo.Clear();
             int total = ChainPlanner.MaxBatchesInternal(recipe, cap,
                 simWorkStock, planUndo, (int id) => GameMain.history.RecipeUnlocked(id),
-                LiveCandidates, OriginalHandcraftOf, 640, 4000);
+                LiveCandidates, OriginalHandcraftOf, ChainPlanner.DefaultPredictBudget, 4000);
             jointSingleCache[recipe.ID] = new SimEntry { Cap = cap, Value = total };
             return total;
         }
@@ -420,8 +420,8 @@ namespace BasicModPack
         {
             if (count <= 0 || forge?.player?.package == null) return 0;
             int inc;
-            int remaining = forge.player.package.TakeItem(itemId, count, out inc);
-            int needed = count - remaining;
+            int taken = forge.player.package.TakeItem(itemId, count, out inc);
+            int needed = count - taken;
             if (needed > 0 && HasDeliverySlotsTweaks())
             {
                 var delivery = forge.player.deliveryPackage;
@@ -439,13 +439,13 @@ namespace BasicModPack
                         utility.TakeItemFromAllPackages(i, ref id, ref take, ref inc, false);
                         if (take > 0)
                         {
-                            remaining += take;
+                            taken += take;
                             needed -= take;
                         }
                     }
                 }
             }
-            return remaining;
+            return taken;
         }
 
         /// <summary>
@@ -597,8 +597,7 @@ namespace BasicModPack
         /// </summary>
         static void Choose(MechaForge forge, int recipeId, bool now, StorageComponent test)
         {
-            var all = LDB.recipes;
-            var recipe = all?.Select(recipeId);
+            var recipe = LDB.recipes?.Select(recipeId);
             var package = test ?? forge?.player?.package;
             if (package?.grids == null || recipe?.Items == null || GameMain.history == null) return;
             int frame = UnityEngine.Time.frameCount;
@@ -641,10 +640,10 @@ namespace BasicModPack
                 // Refinement is costly, so it reruns only when forced or when recipe, stock or
                 // queue changed; otherwise the earlier refined overrides are written back, since
                 // Visit may have replaced them.
-                if (now || recipeId != refinedRecipe || stockHash != refinedStockHash || queueStamp != refinedQueueStamp)
+                if (now || recipeId != refinedRecipeId || stockHash != refinedStockHash || queueStamp != refinedQueueStamp)
                 {
                     RefineDirectInputs(recipe, above);
-                    refinedRecipe = recipeId;
+                    refinedRecipeId = recipeId;
                     refinedStockHash = stockHash;
                     refinedQueueStamp = queueStamp;
                 }
@@ -705,7 +704,7 @@ namespace BasicModPack
             var chosen = new Dictionary<int, RecipeProto>();
             // Left empty on purpose of the code as written: SimVisit's tie preference then falls
             // back to each item's original handcraft.
-            var currentLevels = new Dictionary<int, RecipeProto>();
+            var currentHandcraft = new Dictionary<int, RecipeProto>();
             // Starts from the currently applied handcraft tree, as Visit left it, so the baseline
             // count measures the plan Visit produced.
             CollectCurrentChosen(recipe.Items, chosen, new HashSet<int>(), 0);
@@ -720,8 +719,8 @@ namespace BasicModPack
             for (int slot = 0; slot < count; slot++)
             {
                 int input = recipe.Items[slot];
-                int perResult = recipe.ItemCounts[slot];
-                if (perResult <= 0) continue;
+                int perBatch = recipe.ItemCounts[slot];
+                if (perBatch <= 0) continue;
                 var item = LDB.items.Select(input);
                 if (item == null) continue;
                 var candidates = Candidates(input, item);
@@ -734,20 +733,20 @@ namespace BasicModPack
                 // routes, and against have, whose changes TryConsumeTrial always rolls back.
                 if (baseResult < 0) baseResult = MaxBatchesForChosen(recipe, RefineCap, have, simUndo, chosen, recipeUnlocked, currentHandcraftOf, 1);
                 if (baseResult >= RefineCap) break;
-                RecipeProto prevLevel;
-                chosen.TryGetValue(input, out prevLevel);
-                if (prevLevel == null) prevLevel = item.handcraft;
+                RecipeProto prev;
+                chosen.TryGetValue(input, out prev);
+                if (prev == null) prev = item.handcraft;
 
                 long carried = Have(input);
                 for (int candidateIndex = 0; candidateIndex < candidates.Count && baseResult < RefineCap; candidateIndex++)
                 {
                     var candidate = candidates[candidateIndex];
-                    if (candidate == prevLevel || scores[candidateIndex] <= 0) continue;
+                    if (candidate == prev || scores[candidateIndex] <= 0) continue;
                     // Upper-bound pruning: carried plus the route's score, divided by the
                     // per-batch need, is the most batches this input could support. Carried 4,
                     // score 6, need 2 allows 5 batches, so with baseResult 5 the candidate is
                     // skipped.
-                    if ((carried + scores[candidateIndex]) / perResult <= baseResult) continue;
+                    if ((carried + scores[candidateIndex]) / perBatch <= baseResult) continue;
 
                     var trialChosen = new Dictionary<int, RecipeProto>(chosen);
                     trialChosen[input] = candidate;
@@ -759,7 +758,7 @@ namespace BasicModPack
                         var trialSeen = new HashSet<int> { input };
                         above.Add(input);
                         for (int i = 0; i < candidate.Items.Length; i++)
-                            SimVisit(candidate.Items[i], trialSeen, above, have, trialChosen, currentLevels, candidatesOf, OriginalHandcraftOf);
+                            SimVisit(candidate.Items[i], trialSeen, above, have, trialChosen, currentHandcraft, candidatesOf, OriginalHandcraftOf);
                         above.RemoveAt(above.Count - 1);
                     }
 
@@ -768,7 +767,7 @@ namespace BasicModPack
                     if (TryConsumeTrial(recipe, baseResult + 1, have, simUndo, trialChosen, recipeUnlocked, currentHandcraftOf, 1))
                     {
                         int result = MaxBatchesForChosen(recipe, RefineCap, have, simUndo, trialChosen, recipeUnlocked, currentHandcraftOf, 1);
-                        if (result > baseResult) { baseResult = result; prevLevel = candidate; chosen = trialChosen; }
+                        if (result > baseResult) { baseResult = result; prev = candidate; chosen = trialChosen; }
                     }
                 }
             }
@@ -831,18 +830,18 @@ namespace BasicModPack
                     RecipeProto original = swaps.TryGetValue(item, out var applied) && prototype.handcraft == applied.Set ? applied.Original : prototype.handcraft;
                     var scores = Scores(candidates, item, above, Have, MakersOf);
                     int keep = -1;
-                    int dependency = -1;
+                    int originalIndex = -1;
                     long bestReachable = 0;
                     for (int i = 0; i < candidates.Count; i++)
                     {
                         if (scores[i] > bestReachable) bestReachable = scores[i];
                         if (candidates[i] == prototype.handcraft) keep = i;
-                        if (candidates[i] == original) dependency = i;
+                        if (candidates[i] == original) originalIndex = i;
                     }
                     // Best keeps the current handcraft on a tie with the top score. When every
                     // route scores 0, the original recipe is preferred instead, so a stock-less
                     // item reverts rather than keeping an arbitrary swap.
-                    int best = Best(scores, bestReachable == 0 && dependency >= 0 ? dependency : keep);
+                    int best = Best(scores, bestReachable == 0 && originalIndex >= 0 ? originalIndex : keep);
                     Set(item, prototype, candidates[best]);
                 }
             }
@@ -895,7 +894,7 @@ namespace BasicModPack
             {
             // Path members from above get depth 0, below every level used during evaluation, so a
             // backedge into them counts as reaching outside the current row.
-            if (above != null) foreach (int input in above) { path.Add(input); pathDepth[input] = 0; }
+            if (above != null) foreach (int onPath in above) { path.Add(onPath); pathDepth[onPath] = 0; }
             path.Add(item); pathDepth[item] = 0;
 
             for (int index = 0; index < candidates.Count; index++)
@@ -965,8 +964,7 @@ namespace BasicModPack
             if (path != null)
                 foreach (int onPath in path) pathDepth[onPath] = 0;
 
-            int unrelatedMinDepth;
-            return ObtainableCore(item, carried, recipes, memo, softMemo, evalCount, path, pathDepth, level, 0, out unrelatedMinDepth);
+            return ObtainableCore(item, carried, recipes, memo, softMemo, evalCount, path, pathDepth, level, 0, out _);
         }
 
         // `baseDepth` is the stack height of the current row (distinct from `level`, which grows
@@ -980,24 +978,24 @@ namespace BasicModPack
             minBackDepth = int.MaxValue;
             long cached;
             if (memo.TryGetValue(item, out cached)) return cached;
-            long unrelated = carried(item);
+            long onHand = carried(item);
             // Beyond 20 levels only carried stock counts, which bounds recursion on deep or cyclic
             // graphs.
-            if (level > 20) return unrelated;
+            if (level > 20) return onHand;
             // Reaching an item already on the path is a cycle: only its carried stock counts, and
             // its path depth is reported so ancestors know their result depends on the cycle.
             if (!path.Add(item))
             {
-                int depth;
-                minBackDepth = pathDepth.TryGetValue(item, out depth) ? depth : 0;
-                return unrelated;
+                int backDepth;
+                minBackDepth = pathDepth.TryGetValue(item, out backDepth) ? backDepth : 0;
+                return onHand;
             }
             // A soft result evaluated often enough: serve the merged value immediately.
-            int soloCount;
+            int evaluations;
             long tunnelled;
             // After two soft evaluations the best merged value is returned without re-walking the
             // cycle.
-            if (evalCount.TryGetValue(item, out soloCount) && soloCount >= 2 && softMemo.TryGetValue(item, out tunnelled))
+            if (evalCount.TryGetValue(item, out evaluations) && evaluations >= MaxCycleReevals && softMemo.TryGetValue(item, out tunnelled))
             {
                 path.Remove(item);
                 minBackDepth = baseDepth; // a tunnelled answer still leaks exactly like a re-evaluated one
@@ -1032,7 +1030,7 @@ namespace BasicModPack
                 }
             path.Remove(item);
             pathDepth.Remove(item);
-            long result = Math.Min(unrelated + obtainable, Cap);
+            long result = Math.Min(onHand + obtainable, Cap);
 
             // No backedge above this item: exact, memoized. A backedge above the row's base:
             // memoized and reported upward. Otherwise the result depends on the cycle and is
@@ -1224,8 +1222,7 @@ namespace BasicModPack
                         if (rid <= 0 || rc <= 0) continue;
                         long gained = (long)craft * rc;
                         if (gained > int.MaxValue) return false;
-                        long old = StockOf(stock, rid);
-                        SetStock(stock, rid, old + gained, undo);
+                        SetStock(stock, rid, StockOf(stock, rid) + gained, undo);
                     }
                 }
                 // The missing amount is drawn from the stock that now holds the sub-craft output;
@@ -1258,9 +1255,9 @@ namespace BasicModPack
                 else
                 {
                     RecipeProto original = originalHandcraft != null ? originalHandcraft(item) : null;
-                    RecipeProto preferred = currentHandcraft.TryGetValue(item, out var currentLevel) ? currentLevel : original;
+                    RecipeProto preferred = currentHandcraft.TryGetValue(item, out var current) ? current : original;
                     var scores = Scores(candidates, item, above, id => StockOf(stock, id),
-                        id => chosen.TryGetValue(id, out var level) ? SingleList(id, level) : candidatesOf(id) ?? EmptyRecipes);
+                        id => chosen.TryGetValue(id, out var chosenRecipe) ? SingleList(id, chosenRecipe) : candidatesOf(id) ?? EmptyRecipes);
                     int preferredIndex = -1, originalIndex = -1;
                     long best = 0;
                     for (int i = 0; i < candidates.Count; i++)
@@ -1362,7 +1359,7 @@ namespace BasicModPack
                     // During substitution scoring, items already chosen offer only their chosen
                     // recipe, so scores follow the current plan.
                     Func<int, List<RecipeProto>> runningCandidatesOf = id =>
-                        chosen.TryGetValue(id, out var level) ? SingleList(id, level) : candidatesOf(id) ?? EmptyRecipes;
+                        chosen.TryGetValue(id, out var chosenRecipe) ? SingleList(id, chosenRecipe) : candidatesOf(id) ?? EmptyRecipes;
                     for (int slot = 0; slot < inputs && result < desired; slot++)
                     {
                         int input = topRecipe.Items[slot];
@@ -1510,7 +1507,7 @@ namespace BasicModPack
                     above.RemoveAt(above.Count - 1);
 
                     // The count only needs the headroom to the cap, which keeps the binary search cheap.
-                    long quickNet = ((long)remaining + made - 1) / made;
+                    long quickNet = (remaining + made - 1) / made;
                     int quickBatches = (int)Math.Min(quickNet, 99999);
                     // The route sits one level below the target, so its consumption starts at
                     // iteration level 2 and the 20-level limit counts from there.
@@ -1677,13 +1674,13 @@ namespace BasicModPack
 
             CopyStock(simBaseStock, simWorkStock);
             planUndo.Clear();
-            bool enableCanonicalChain = Enabled == null || Enabled.Value;
+            bool chainEnabled = Enabled == null || Enabled.Value;
             // With the feature off, only original handcraft recipes are offered (NoCandidates), so
             // the prediction matches plain crafting.
             int total = ChainPlanner.SimulateJointMultiRound(recipe, cap, simWorkStock, planUndo,
                 id => GameMain.history.RecipeUnlocked(id),
-                enableCanonicalChain ? (Func<int, List<RecipeProto>>)LiveCandidates : NoCandidates,
-                OriginalHandcraftOf, MaxSimulationRounds, 640);
+                chainEnabled ? (Func<int, List<RecipeProto>>)LiveCandidates : NoCandidates,
+                OriginalHandcraftOf, MaxSimulationRounds, ChainPlanner.DefaultPredictBudget);
             simCache[key] = new SimEntry { Cap = cap, Value = total };
             return total;
         }
@@ -1706,8 +1703,8 @@ namespace BasicModPack
             {
                 var counts = new int[inputs];
                 var enough = new bool[inputs];
-                bool enableCanonicalChain = Enabled == null || Enabled.Value;
-                Func<int, List<RecipeProto>> candidateQuery = enableCanonicalChain ? (Func<int, List<RecipeProto>>)LiveCandidates : NoCandidates;
+                bool chainEnabled = Enabled == null || Enabled.Value;
+                Func<int, List<RecipeProto>> candidateQuery = chainEnabled ? (Func<int, List<RecipeProto>>)LiveCandidates : NoCandidates;
                 bool confirmExact;
                 if (!ChainPlanner.ComputeInputDisplay(recipe, simBaseStock,
                         id => GameMain.history.RecipeUnlocked(id), candidateQuery,
@@ -1774,16 +1771,15 @@ namespace BasicModPack
             if (simItemCache.TryGetValue(key, out cached) && (cached.Cap >= cap || cached.Value >= cap))
                 return Math.Min(cached.Value, cap);
 
-            bool enableCanonicalChain = Enabled == null || Enabled.Value;
+            bool chainEnabled = Enabled == null || Enabled.Value;
             long stockNow = StockOf(simBaseStock, itemId);
             if (stockNow >= cap)
             {
-                int current = (int)Math.Min(stockNow, int.MaxValue);
-                simItemCache[key] = new SimEntry { Cap = cap, Value = current };
+                simItemCache[key] = new SimEntry { Cap = cap, Value = (int)Math.Min(stockNow, int.MaxValue) };
                 return cap;
             }
 
-            if ((enableCanonicalChain ? LiveCandidates(itemId) : EmptyRecipes).Count == 0)
+            if ((chainEnabled ? LiveCandidates(itemId) : EmptyRecipes).Count == 0)
             {
                 var original = OriginalHandcraftOf(itemId);
                 if (original == null || !GameMain.history.RecipeUnlocked(original.ID) || Made(original, itemId) <= 0 || !HasPositiveInput(original))
@@ -1801,7 +1797,7 @@ namespace BasicModPack
             var recipe = recipeId > 0 ? LDB.recipes?.Select(recipeId) : null;
             int value = SimulateMultiRoundItemCore(itemId, recipe?.Results, cap, simWorkStock, simUndo,
                 id => GameMain.history.RecipeUnlocked(id),
-                enableCanonicalChain ? (Func<int, List<RecipeProto>>)LiveCandidates : NoCandidates,
+                chainEnabled ? (Func<int, List<RecipeProto>>)LiveCandidates : NoCandidates,
                 OriginalHandcraftOf, MaxSimulationRounds);
             simItemCache[key] = new SimEntry { Cap = cap, Value = value };
             return Math.Min(value, cap);
@@ -2012,7 +2008,7 @@ namespace BasicModPack
             simUndo.Clear(); planUndo.Clear();
             candCacheFrame = int.MinValue; candCacheUnlockCount = -1; lastVisitedCandGen = -1;
             lastRecipeId = 0;  // invalidate the Choose() visit-once guard
-            refinedRecipe = 0;  // and the RefineDirectInputs recipe guard
+            refinedRecipeId = 0;  // and the RefineDirectInputs recipe guard
             QueueChangeSeq++;
             InvalidateCaches();
             // Also resets depth, so a hook that never reached its finalizer cannot block all later
