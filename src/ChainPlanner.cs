@@ -308,8 +308,7 @@ namespace BasicModPack
                 }
             }
 
-            List<RecipeProto> cands = EligibleCandidates(item, ref ctx);
-            List<RecipeProto> ranked = RankCandidates(item, cands, ref ctx);
+            List<RecipeProto> ranked = RankCandidates(item, EligibleCandidates(item, ref ctx), ref ctx);
             if (ranked == null || ranked.Count == 0) { shortage[idx] = savedShortage; Rollback(ctx.Stock, ctx.Undo, slotMark); return false; }
 
             // Marks the item as being obtained so no recipe below may consume it; Add returns
@@ -326,8 +325,8 @@ namespace BasicModPack
                 int childStart = children != null ? children.Count : 0;
                 // At most MaxBacktrackCandidates entries of the ranked list are tried as single
                 // full crafts.
-                int want = Math.Min(ranked.Count, MaxBacktrackCandidates);
-                for (int r = 0; r < want && ctx.Budget > 0; r++)
+                int tries = Math.Min(ranked.Count, MaxBacktrackCandidates);
+                for (int r = 0; r < tries && ctx.Budget > 0; r++)
                 {
                     RecipeProto cand = ranked[r];
                     int made = ChainRecipes.Made(cand, item);
@@ -585,12 +584,12 @@ namespace BasicModPack
                 if (totalBudget <= 0) return false;
                 // Each trial gets at most perTrialBudget nodes and fresh path sets, and starts
                 // from the caller's stock because the previous trial was rolled back.
-                int trial = Math.Min(perTrialBudget, totalBudget);
-                SearchCtx ctx = MakeCtx(topRecipe, stock, undo, unlocked, candidatesOf, fallbackOf, trial, buildTree: false);
+                int trialBudget = Math.Min(perTrialBudget, totalBudget);
+                SearchCtx ctx = MakeCtx(topRecipe, stock, undo, unlocked, candidatesOf, fallbackOf, trialBudget, buildTree: false);
                 int mark = undo.Count;
                 bool ok = PlanRecipe(topRecipe, n, 1, ref ctx, out _);
                 Rollback(stock, undo, mark);
-                totalBudget -= trial - ctx.Budget; // charge the shared trial budget whether the trial succeeded or ran out mid-search
+                totalBudget -= trialBudget - ctx.Budget; // charge the shared trial budget whether the trial succeeded or ran out mid-search
                 return ok;
             }
 
@@ -637,18 +636,18 @@ namespace BasicModPack
             for (int round = 0; round < maxRounds && applied < cap; round++)
             {
                 int remaining = cap - applied;
-                int x = MaxBatchesInternal(topRecipe, remaining, stock, undo, unlocked, candidatesOf, fallbackOf, perTrialBudget);
-                if (x <= 0) break;
+                int batches = MaxBatchesInternal(topRecipe, remaining, stock, undo, unlocked, candidatesOf, fallbackOf, perTrialBudget);
+                if (batches <= 0) break;
                 // The committing run gets at least 512 nodes, so a count found within a smaller
                 // per-trial budget is replanned with at least that much room.
                 SearchCtx ctx = MakeCtx(topRecipe, stock, undo, unlocked, candidatesOf, fallbackOf, Math.Max(perTrialBudget, 512), buildTree: false);
                 int mark = undo.Count;
-                if (!PlanRecipe(topRecipe, x, 1, ref ctx, out _))
+                if (!PlanRecipe(topRecipe, batches, 1, ref ctx, out _))
                 { Rollback(stock, undo, mark); break; } // stop cleanly rather than spin
 
                 // Keep this round's effect on `stock` for the next round to plan against; drop only its undo tail.
                 undo.RemoveRange(mark, undo.Count - mark);
-                applied += x;
+                applied += batches;
             }
             return applied;
         }
@@ -676,12 +675,11 @@ namespace BasicModPack
             // Undoing from zero leaves the working copy equal to initialStock again.
             Rollback(stock, undo, 0);
 
-            long[] origHave = new long[n], ownDrawn = new long[n], need = new long[n];
+            long[] ownDrawn = new long[n], need = new long[n];
             for (int i = 0; i < n; i++)
             {
                 int id = topRecipe.Items[i], each = topRecipe.ItemCounts[i];
                 long have = StockOf(stock, id);
-                origHave[i] = have;
                 // Inputs without a positive count always report enough and show their raw stock.
                 if (each <= 0) { outCounts[i] = (int)Math.Min(have, int.MaxValue); outEnough[i] = true; continue; }
                 long draw = have < each ? have : each;
@@ -706,7 +704,7 @@ namespace BasicModPack
                     // fallback that yields it from positive inputs; the sum guard keeps the later
                     // addition within int.
                     if (((cands != null && cands.Count > 0) || (fb != null && unlocked(fb.ID) && ChainRecipes.Made(fb, id) > 0 && ChainRecipes.HasPositiveInput(fb))) && ownDrawn[i] + have < int.MaxValue)
-                        have = ChainRecipes.SimulateMultiRoundItem(id, topRecipe.Results, int.MaxValue, new Dictionary<int, long>(stock), unlocked, candidatesOf ?? (_ => Empty), fallbackOf, 64);
+                        have = ChainRecipes.SimulateMultiRoundItem(id, topRecipe.Results, int.MaxValue, new Dictionary<int, long>(stock), unlocked, candidatesOf ?? (_ => Empty), fallbackOf, ChainRecipes.MaxSimulationRounds);
                     long counted = ownDrawn[i] + have;
                     // A craftable recipe always shows at least one batch's worth for every input,
                     // whatever the estimate returns.

@@ -289,17 +289,17 @@ namespace BasicModPack
                     continue;
                 }
 
-                // For grid index 1205, tierBlock is 205 / 100 - 1 = 1 (the second row) and col is
+                // For grid index 1205, row is 205 / 100 - 1 = 1 (the second row) and col is
                 // 4; a first-row recipe gives 0 and is skipped, since it says nothing about the
                 // row width.
-                int tierBlock = (p.GridIndex % 1000) / 100 - 1;
+                int row = (p.GridIndex % 1000) / 100 - 1;
                 int col = (p.GridIndex % 100) - 1;
-                if (tierBlock < 1 || col < 0 || i < col)
+                if (row < 1 || col < 0 || i < col)
                 {
                     continue;
                 }
 
-                if ((i - col) % tierBlock != 0)
+                if ((i - col) % row != 0)
                 {
                     continue;
                 }
@@ -307,7 +307,7 @@ namespace BasicModPack
                 // Continuing the example, if that recipe sits at array index 18, then (18 - 4) / 1
                 // = 14 columns. A result no larger than the recipe's own column cannot be right
                 // and is rejected.
-                int cols = (i - col) / tierBlock;
+                int cols = (i - col) / row;
                 if (cols > col)
                 {
                     return cols;
@@ -327,7 +327,7 @@ namespace BasicModPack
             cols = 14;
             rows = 8;
 
-            Material background = w.recipeBg != null ? ((Graphic)w.recipeBg).material : null;
+            Material background = w.recipeBg != null ? w.recipeBg.material : null;
             if (background != null && background.HasProperty("_Grid"))
             {
                 Vector4 g = background.GetVector("_Grid");
@@ -518,8 +518,8 @@ namespace BasicModPack
                 bool has = false;
                 for (int i = 0; i < recs.Count && !has; i++)
                 {
-                    if (known.TryGetValue(recs[i].ID, out Entry cachedOk)
-                        && cachedOk.Version == stateVersion && cachedOk.Ok)
+                    if (known.TryGetValue(recs[i].ID, out Entry cached)
+                        && cached.Version == stateVersion && cached.Ok)
                     {
                         has = true;
                     }
@@ -545,8 +545,8 @@ namespace BasicModPack
                             continue;
                         }
 
-                        bool ok = EvaluateCached(forge, r, stateVersion, ref budget, out bool upd);
-                        if (ok && upd)
+                        bool ok = EvaluateCached(forge, r, stateVersion, ref budget, out bool upToDate);
+                        if (ok && upToDate)
                         {
                             has = true;
                             break;
