@@ -1,4 +1,4 @@
-// Best chain recipe, Chain uses all recipes and Craftable frames (jobs S5 and S9): the forge and
+// Best chain recipe, Chain uses all recipes and Craftable frames: the forge and
 // replicator patches that Awake applied, called as the game calls them; then the chain planner's rules.
 using System;
 using System.Collections.Generic;

@@ -50,7 +50,7 @@ public class PickupAndAlertTests
         finally { entry.Value = was; }
     }
 
-    // ---- A6: Pick up drops in range, by Apply and by itself ----
+    // ---- Pick up drops in range, by Apply and by itself ----
 
     [Fact]
     public void ApplyPicksUpWantedDropsInRangeAndCountsTheRest()
@@ -96,7 +96,7 @@ public class PickupAndAlertTests
         });
     }
 
-    // ---- A7: the item filter row ----
+    // ---- The item filter row ----
 
     [Fact]
     public void FilterRowButtonsSetEveryItemsPickFilter()
@@ -127,7 +127,7 @@ public class PickupAndAlertTests
         finally { window.gameObject.SetActive(false); }
     }
 
-    // ---- S2: Power warning ----
+    // ---- Power warning ----
 
     static PowerNetwork Net(PlanetFactory factory, int id, double ratio, long demand = 1000)
     {
@@ -179,7 +179,7 @@ public class PickupAndAlertTests
         Assert.Equal(expected, PowerAlert.Next(warned, ratio));
     }
 
-    // ---- S3: Station stock warning ----
+    // ---- Station stock warning ----
 
     static StationComponent Station(PlanetFactory factory, int ships, int warpers, bool stellar = true, bool collector = false)
     {
@@ -246,7 +246,7 @@ public class PickupAndAlertTests
         Assert.Equal(new[] { "Out of stock: Other Planet #5 (vessels), Other Planet #6 (vessels), Other Planet #7 (vessels) and 1 more." }, Frames(5f));
     }
 
-    // ---- S4: Build counter ----
+    // ---- Build counter ----
 
     static Text Counter => UIRoot.instance.uiGame.generatorWindow.transform.parent.Find("bug-build-counter")?.GetComponent<Text>();
 

@@ -1,4 +1,4 @@
-// Pump side outputs (S10) and the session reset and unload (L1), through the loaded plug-in.
+// Pump side outputs and the session reset and unload, through the loaded plug-in.
 using System.Linq;
 using System.Reflection;
 using BasicModPack;

@@ -1,5 +1,5 @@
-// Station templates, auto replenish, distributor item from depot and control panel copy/paste
-// (jobs S1, S6, S7, S8), through the loaded plug-in, then the rules they rest on.
+// Station templates, auto replenish, distributor item from depot and control panel copy/paste,
+// through the loaded plug-in, then the rules they rest on.
 using System;
 using System.Collections.Generic;
 using System.IO;
